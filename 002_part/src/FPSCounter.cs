@@ -1,0 +1,37 @@
+using UnityEngine;
+
+public class FPSCounter
+{
+	private float mAccum;
+
+	private float mRest;
+
+	private float mFPS;
+
+	private float mInterval = 0.5f;
+
+	private int mFrame;
+
+	/// <summary>
+	/// Averages per-frame rates over about 0.5 s; e.g. 30 frames of 1/60 s each at timeScale 1
+	/// reports 60.
+	/// </summary>
+	public void CountUpdate()
+	{
+		mRest -= Time.deltaTime;
+		mAccum += Time.timeScale / Time.deltaTime;
+		mFrame++;
+		if (mRest <= 0f)
+		{
+			mFPS = mAccum / mFrame;
+			mRest = mInterval;
+			mAccum = 0f;
+			mFrame = 0;
+		}
+	}
+
+	public float GetFPS()
+	{
+		return mFPS;
+	}
+}
