@@ -352,7 +352,7 @@ public class PurchaseController : SingletonMonoBehaviour<PurchaseController>, IS
 
 		case State.PurchaseComplete:
 			state = State.None;
-			SingletonMonoBehaviour<GameController> GCtr = SingletonMonoBehaviour<GameController>.Instance;
+			GameController GCtr = SingletonMonoBehaviour<GameController>.Instance;
 			GCtr.ChangeWebView (true);
 			break;
 
@@ -366,7 +366,7 @@ public class PurchaseController : SingletonMonoBehaviour<PurchaseController>, IS
 
 		case State.RestoreTransactionsComplete:
 			state =  State.None;
-			SingletonMonoBehaviour<GameController> GCtr2 = SingletonMonoBehaviour<GameController>.Instance;
+			GameController GCtr2 = SingletonMonoBehaviour<GameController>.Instance;
 			GCtr2.ChangeWebView (true);			
 			break;
 

@@ -16,4 +16,5 @@ public enum State
 	RestoreTransactions = 12,
 	RestoreTransactionsWait = 13,
 	RestoreTransactionsComplete = 14,
+	PurchaseAlready = 15,
 }

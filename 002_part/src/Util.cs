@@ -42,13 +42,10 @@ public class Util
 		RijndaelManaged cryptInstance = GetCryptInstance();
 		ICryptoTransform transform = cryptInstance.CreateDecryptor();
 		byte[] array = Convert.FromBase64String(src);
-		// Decryption reads at most 36 bytes; a longer plaintext is cut off, and a shorter one
-		// leaves trailing zero bytes in the returned string.
-		byte[] array2 = new byte[36];
+		// Decryption reads to the end, so the text comes back exactly as it was encrypted.
 		MemoryStream stream = new MemoryStream(array);
 		CryptoStream cryptoStream = new CryptoStream(stream, transform, CryptoStreamMode.Read);
-		cryptoStream.Read(array2, 0, array2.Length);
-		return Encoding.UTF8.GetString(array2);
+		return new StreamReader(cryptoStream, Encoding.UTF8).ReadToEnd();
 	}
 
 	/// <summary>ディレクトリを作成する.</summary>
