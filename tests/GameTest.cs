@@ -47,6 +47,18 @@ public abstract class GameTest : IDisposable
 		return GameObject.Find(name).GetComponent<WebViewObject>();
 	}
 
+	/// <summary>A message from the top page (` for "), then a few frames.</summary>
+	protected static void Send(string json, float seconds = 0.1f)
+	{
+		Page.CallFromJS(json.Replace('`', '"'));
+		Run(seconds);
+	}
+
+	protected int Count(string text)
+	{
+		return Output.Split(text).Length - 1;
+	}
+
 	protected static void Run(float seconds)
 	{
 		for (float t = 0; t < seconds; t += Frame)

@@ -6,12 +6,6 @@ using Xunit;
 
 public class WebViewTests : GameTest
 {
-	void Send(string json)
-	{
-		Page.CallFromJS(json.Replace('`', '"'));
-		Run(0.1f);
-	}
-
 	[Fact]
 	public void SetUuidKeepsTheIdForTheNextStartAndStopsTheTimeout()
 	{

@@ -138,8 +138,8 @@ public class SoundManager : SingletonMonoBehaviour<SoundManager>
 			}
 			this.volume.bgm = (float)(this.fadeDeltaTime / this.fadeInSeconds) * this.baseVolume;
 		}
-		// StopBGM runs before the volume line below, so on the last fade-out frame fadeDeltaTime
-		// is already 0 and volume is set back to full baseVolume for the next track.
+		// On the last fade-out frame StopBGM sets the volume back to baseVolume, or to 0 when a
+		// cross-fade starts the next track, and the ramp below leaves it so.
 		if (this.isFadeStopping)
 		{
 			this.fadeDeltaTime += Time.deltaTime;
@@ -149,7 +149,10 @@ public class SoundManager : SingletonMonoBehaviour<SoundManager>
 				this.isFadeStopping = false;
 				this.StopBGM();
 			}
-			this.volume.bgm = (float)(1.0 - this.fadeDeltaTime / this.fadeOutSeconds) * this.baseVolume;
+			else
+			{
+				this.volume.bgm = (float)(1.0 - this.fadeDeltaTime / this.fadeOutSeconds) * this.baseVolume;
+			}
 		}
 		
         bgmSource.volume = this.volume.bgm;
@@ -160,8 +163,8 @@ public class SoundManager : SingletonMonoBehaviour<SoundManager>
         }
         foreach (var voice in voiceSources)
         {
-            // Voices follow the SE volume; SoundVolume has no separate voice level used here.
-            voice.volume = this.volume.se;
+            // Voices follow the voice level of SoundVolume.
+            voice.volume = this.volume.voice;
         }
 
         // At most one queued effect and one voice start per frame, so a burst of requests is
