@@ -241,6 +241,8 @@ public class PurchaseController : SingletonMonoBehaviour<PurchaseController>, IS
 	public void Restore()
 	{
 		Debug.Log ("Restore iOS Only");
+		// ストアは初期化時にレシートを渡すので、そのまま復元完了とする
+		state = State.RestoreTransactionsComplete;
 	}
 
 
@@ -350,6 +352,7 @@ public class PurchaseController : SingletonMonoBehaviour<PurchaseController>, IS
 		case State.PurchaseWait:
 			break;
 
+		case State.PurchaseAlready:
 		case State.PurchaseComplete:
 			state = State.None;
 			GameController GCtr = SingletonMonoBehaviour<GameController>.Instance;
