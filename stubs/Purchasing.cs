@@ -6,6 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using UnityEngine.Purchasing.Extension;
 
@@ -224,7 +225,7 @@ namespace UnityEngine.Purchasing
 
 		static string Json(object value)
 		{
-			return JsonSerializer.Serialize(value);
+			return JsonSerializer.Serialize(value, new JsonSerializerOptions { Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping });
 		}
 	}
 

@@ -215,8 +215,8 @@ namespace UnityEngine.Purchasing {
 			{
 				logger.LogWarning("Init", "The product catalog has no product with the ID \"" + productId + "\"");   
 			}
-			string uuid = PlayerPrefs.GetString("uuid");
-			developerPayload = (string.IsNullOrEmpty(uuid)) ? null : uuid;
+			string uuid = PlayerPrefs.GetString("ShinchanID");
+			developerPayload = (string.IsNullOrEmpty(uuid)) ? null : Util.Decrypt(uuid);
 			IAPStoreManager.Instance.AddTarget(this);
 			IAPStoreManager.Instance.GetProduct(productId);
 		}
@@ -229,8 +229,23 @@ namespace UnityEngine.Purchasing {
 
 		public void Restore()
 		{
-		   
-		   
+			if (Application.platform == RuntimePlatform.IPhonePlayer)
+			{
+				IAPStoreManager.Instance.ExtensionProvider.GetExtension<IAppleExtensions>().RestoreTransactions(result => {
+					if (result) {
+						foreach (var product in IAPStoreManager.Instance.StoreController.products.all) {
+							JSON Json = JsonUtility.FromJson<JSON>(product.receipt);
+							Debug.Log("Restore:" + Json.TransactionID);
+						}
+					} else {
+						Debug.Log("Restore:Failed.");
+					}
+				});
+			}
+			else
+			{
+				Debug.Log("Restore iOS Only");
+			}
 		}
 
 		public string hasReceipt(){
@@ -252,6 +267,7 @@ namespace UnityEngine.Purchasing {
 
 			string _receipt = e.purchasedProduct.receipt;
 			Debug.Log(_receipt);
+			onPurchaseComplete.Invoke(e.purchasedProduct);
             return PurchaseProcessingResult.Pending;
 		}
 
@@ -269,7 +285,8 @@ namespace UnityEngine.Purchasing {
 			byte[] bodyRaw = Encoding.UTF8.GetBytes(json);
 
 			UnityWebRequest request = new UnityWebRequest();
-			request.url = "https://receipts.example:8092/v2/api/verifyReceipt";
+			GameController game = SingletonMonoBehaviour<GameController>.Instance;
+			request.url = game.ApiURL.GetTable()[game.Target.ToString()] + "/v2/api/verifyReceipt";
 			request.uploadHandler = new UploadHandlerRaw(bodyRaw);
 			request.downloadHandler = new DownloadHandlerBuffer();
 
