@@ -76,6 +76,17 @@ public abstract class GameTest : IDisposable
 		Assert.True(condition());
 	}
 
+	/// <summary>Puts the receipt server into a state: 0 up, an outage status, or -1 not running.</summary>
+	protected static void SetServer(int outage)
+	{
+		server.Outage = outage;
+		if (outage < 0)
+		{
+			server.Stop();
+			server = null;
+		}
+	}
+
 	/// <summary>The text of the dialog on screen, or null.</summary>
 	protected static string Dialog
 	{

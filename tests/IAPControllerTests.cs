@@ -58,12 +58,7 @@ public class IAPControllerTests : GameTest
 		IAPController iap = new GameObject("IAP").AddComponent<IAPController>();
 		foreach ((int outage, string log) in new[] { (0, "Receipt API:Success\n{\"status\":\"no_purchase\""), (503, "Receipt API:Failed"), (-1, "Receipt API:Error") })
 		{
-			server.Outage = outage;
-			if (outage < 0)
-			{
-				server.Stop();
-				server = null;
-			}
+			SetServer(outage);
 			iap.StartCoroutine(iap.VerifyReceipt("{\"receipt\": \"\"}"));
 			RunUntil(() => Output.Contains(log));
 		}

@@ -112,12 +112,7 @@ public class PurchaseManagerTests : GameTest
 		foreach ((int outage, string dialog) in new[] { (503, "(Maintenance 0)"), (500, "(Network 91)"), (-1, "(Network 90)") })
 		{
 			Store.Clear();
-			server.Outage = outage;
-			if (outage < 0)
-			{
-				server.Stop();
-				server = null;
-			}
+			SetServer(outage);
 			Store.PayNext();
 			manager.Purchase();
 			RunUntil(() => Dialog != null && Dialog.Contains(dialog));

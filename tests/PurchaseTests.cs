@@ -49,7 +49,7 @@ public class PurchaseTests : GameTest
 	[Fact]
 	public void LaunchWithAnUncheckedPurchaseTakesItsIdAndAsksTheServer()
 	{
-		server.Outage = 503;
+		SetServer(503);
 		Store.PayNext();
 		Send("{`type`:`Regist`}");
 		RunUntil(() => Dialog != null);
@@ -90,12 +90,7 @@ public class PurchaseTests : GameTest
 		foreach ((int outage, string dialog) in new[] { (503, "(Maintenance 0)"), (500, "(Network 500)"), (-1, "(Network 0)") })
 		{
 			Store.Clear();
-			server.Outage = outage;
-			if (outage < 0)
-			{
-				server.Stop();
-				server = null;
-			}
+			SetServer(outage);
 			Store.PayNext();
 			Send("{`type`:`Regist`}");
 			RunUntil(() => Dialog != null && Dialog.Contains(dialog));
