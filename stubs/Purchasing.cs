@@ -59,7 +59,6 @@ namespace UnityEngine.Purchasing
 	public class ProductDefinition
 	{
 		public string id { get; internal set; }
-		public ProductType type { get; internal set; }
 	}
 
 	public class Product
@@ -100,7 +99,7 @@ namespace UnityEngine.Purchasing
 
 		public ConfigurationBuilder AddProduct(string id, ProductType type)
 		{
-			products.Add(new ProductDefinition { id = id, type = type });
+			products.Add(new ProductDefinition { id = id });
 			return this;
 		}
 
