@@ -193,13 +193,13 @@ namespace UnityEngine
 		}
 
 		/// <summary>Runs an action on the next frame, as the engine and plug-ins call back.</summary>
-		public static void Later(Action action)
+		internal static void Later(Action action)
 		{
 			later.Add(action);
 		}
 
 		/// <summary>Runs a callback; an exception is logged and the frame goes on.</summary>
-		public static void Guard(Action action)
+		internal static void Guard(Action action)
 		{
 			try
 			{
