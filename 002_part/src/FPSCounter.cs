@@ -18,6 +18,8 @@ public class FPSCounter
 	/// </summary>
 	public void CountUpdate()
 	{
+		// 停止中(timeScale 0)のフレームは数えない
+		if (Time.deltaTime <= 0f) return;
 		mRest -= Time.deltaTime;
 		mAccum += Time.timeScale / Time.deltaTime;
 		mFrame++;
