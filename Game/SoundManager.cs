@@ -44,9 +44,9 @@ public class SoundManager : SingletonMonoBehaviour<SoundManager>
     /// Length matches cNumChannel; a seventeenth overlapping effect finds no idle source and is
     /// dropped.
     /// </summary>
-    private AudioSource[] seSources = new AudioSource[16];
+    private AudioSource[] seSources = new AudioSource[cNumChannel];
 
-    private AudioSource[] voiceSources = new AudioSource[16];
+    private AudioSource[] voiceSources = new AudioSource[cNumChannel];
 
     private Queue<SEParam> seRequestQueue = new Queue<SEParam>();
 
@@ -204,12 +204,12 @@ public class SoundManager : SingletonMonoBehaviour<SoundManager>
     {
       if (0 > index || voiceClips.Length <= index) return;
 
-      foreach (var se in voiceSources)
+      foreach (var voice in voiceSources)
       {
-        if (se.isPlaying) continue;
+        if (voice.isPlaying) continue;
 
-        se.clip = voiceClips[index];
-        se.Play();
+        voice.clip = voiceClips[index];
+        voice.Play();
         break;
       }
     }
@@ -346,10 +346,10 @@ public class SoundManager : SingletonMonoBehaviour<SoundManager>
   {
     ClearAllVoiceReset();
 
-    foreach (var se in this.voiceSources)
+    foreach (var voice in this.voiceSources)
     {
-        se.Stop();
-        se.clip = null;
+        voice.Stop();
+        voice.clip = null;
     }
   }
 
