@@ -6,7 +6,7 @@ public class SoundVolume{
   public float bgm = 1.0f;
   public float se = 1.0f;
   public float voice = 1.0f;
-  public void Rest(){
+  public void Reset(){
     bgm = 1.0f;
     se = 1.0f;
     voice = 1.0f;

@@ -108,7 +108,7 @@ public class SoundTests : GameTest
 		Send("{`type`:`PlaySE`,`name`:`opening`}");
 		Assert.Contains("[Speaker] play opening volume 0.3 muted", Output);
 		Assert.True(GameObject.Find("SoundManager").GetComponent<AudioSource>().mute);
-		Volume.Rest();
+		Volume.Reset();
 		Send("{`type`:`PlaySE`,`name`:`opening`,`loop`:true}");
 		Assert.Contains("[Speaker] play opening loop volume 1\n", Output);
 	}
