@@ -86,7 +86,7 @@ public class Util
 		// URL.
 		text = Uri.EscapeDataString(text);
 		subject = Uri.EscapeDataString(subject);
-		Application.OpenURL(string.Concat(new string[] { "mailto:" + MAIL_ADRESS + "?subject=", subject, "&body=", text }));
+		Application.OpenURL("mailto:" + MAIL_ADRESS + "?subject=" + subject + "&body=" + text);
   }
 
   /// <summary>メールのメールアドレス.</summary>
