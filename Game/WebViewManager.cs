@@ -389,10 +389,7 @@ public class WebViewManager : MonoBehaviour {
 	// URLに日時パラメータを付属する
 	private string getParam()
     {
-        System.DateTime dt = System.DateTime.Now;
-        string param = "?p=" + dt.ToString("yyyyMMddHHmmss");
-
-        return param;
+        return "?p=" + System.DateTime.Now.ToString("yyyyMMddHHmmss");
     }
 
     private void Update() {
