@@ -355,8 +355,7 @@ public class PurchaseController : SingletonMonoBehaviour<PurchaseController>, IS
 		case State.PurchaseAlready:
 		case State.PurchaseComplete:
 			state = State.None;
-			GameController GCtr = SingletonMonoBehaviour<GameController>.Instance;
-			GCtr.ChangeWebView (true);
+			SingletonMonoBehaviour<GameController>.Instance.ChangeWebView (true);
 			break;
 
 		case State.RestoreTransactions:
@@ -369,8 +368,7 @@ public class PurchaseController : SingletonMonoBehaviour<PurchaseController>, IS
 
 		case State.RestoreTransactionsComplete:
 			state =  State.None;
-			GameController GCtr2 = SingletonMonoBehaviour<GameController>.Instance;
-			GCtr2.ChangeWebView (true);			
+			SingletonMonoBehaviour<GameController>.Instance.ChangeWebView (true);
 			break;
 
 		case State.Error:
